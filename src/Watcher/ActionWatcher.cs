@@ -6,6 +6,7 @@ using System.IO.Pipes;
 using System.Threading;
 using System.Windows.Forms;
 using Serilog;
+using TiAgent.Remote;
 
 namespace TiAgent.Watcher
 {
@@ -116,6 +117,24 @@ namespace TiAgent.Watcher
                     {
                         if (executeActionOnCurrentUser(action)) { 
                           Application.Restart();                       
+                     }
+                    }
+                    catch { }
+                    break;
+                case "remote_access":
+                    try
+                    {
+                        if (executeActionOnCurrentUser(action)) {
+                        FormConfirm form = new FormConfirm((string)action._text);
+                        form.ShowDialog();
+                        if (form.GetAllowRemoteAccess() == 1)
+                        {
+                            RemoteMain.AllowRemoteAccess((string)action.session, (string)action.host);
+                        }
+                        else
+                        {
+                            RemoteMain.DenyRemoteAccess();
+                        }
                      }
                     }
                     catch { }

@@ -18,11 +18,7 @@ namespace TiAgent
                 .CreateLogger();
             Log.Information("[PROGRAMA] Iniciando o TiAgent");
 
-            NotifyIcon trayIcon = new NotifyIcon();
-            trayIcon.Icon = Properties.Resources.TrayIcon;
-            trayIcon.Text = "TiAgent";
-            trayIcon.Visible = true;
-            new ActionWatcher(trayIcon, new ActionDoer());
+            StartTray();
 
             // The server can aim a command at an equipment_user_id only after it has handed it out.
             Thread upsertThread = new Thread(new ThreadStart(user.User.Upsert));
@@ -30,6 +26,19 @@ namespace TiAgent
             upsertThread.Start();
 
             Application.Run();
+        }
+
+        /// <summary>
+        /// Shows the tray icon and starts listening on the pipe for the commands it obeys.
+        /// </summary>
+        internal static NotifyIcon StartTray()
+        {
+            NotifyIcon trayIcon = new NotifyIcon();
+            trayIcon.Icon = Properties.Resources.TrayIcon;
+            trayIcon.Text = "TiAgent";
+            trayIcon.Visible = true;
+            new ActionWatcher(trayIcon, new ActionDoer());
+            return trayIcon;
         }
     }
 }

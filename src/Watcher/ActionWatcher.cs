@@ -36,11 +36,13 @@ namespace TiAgent.Watcher
                             // Reads until the client closes its end, so one connection carries
                             // exactly one JSON command.
                             var actionToParse = sr.ReadToEnd();
-                            ProcessAction(actionToParse);
+                            // Released before the command runs, so a failing command cannot keep
+                            // the pipe busy when it is recreated.
                             pipe.Disconnect();
                             pipe.Dispose();
                             GC.Collect();
                             GC.WaitForPendingFinalizers();
+                            ProcessAction(actionToParse);
                         }
                         catch (Exception ex)
                         {

@@ -33,16 +33,6 @@ namespace TiAgent.Tests
             TrayIcon.Dispose();
         }
 
-        /// <summary>
-        /// Under Mono a command sent while the previous one is still being handled reaches the old
-        /// pipe, which is then closed unread; the pause lets the agent open the next one.
-        /// </summary>
-        public static void Send(string json)
-        {
-            Thread.Sleep(500);
-            Server.Send(json);
-        }
-
         public static void WaitFor(Func<bool> condition)
         {
             Stopwatch watch = Stopwatch.StartNew();

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using TiAgent.Remote;
+using TiAgent.Stubs;
 using Xunit;
 
 namespace TiAgent.Tests
@@ -19,23 +20,33 @@ namespace TiAgent.Tests
 
         void ShowTooltip(string title, string extra = "")
         {
-            AgentFixture.Send("{\"action\":\"show_tooltip\",\"_title\":\"" + title + "\",\"_text\":\"texto\"" + extra + "}");
+            Server.Send("{\"action\":\"show_tooltip\",\"_title\":\"" + title + "\",\"_text\":\"texto\"" + extra + "}");
         }
 
         [Fact]
         public void ShowTooltipFillsTheBalloonAndCutsOnlyTheIconText()
         {
             string text = new string('x', 60) + "abcdefghij";
-            AgentFixture.Send("{\"action\":\"show_tooltip\",\"_title\":\"Aviso\",\"_text\":\"" + text + "\"}");
+            Server.Send("{\"action\":\"show_tooltip\",\"_title\":\"Aviso\",\"_text\":\"" + text + "\"}");
             AgentFixture.WaitFor(() => agent.TrayIcon.BalloonTipTitle == "Aviso");
             Assert.Equal(text, agent.TrayIcon.BalloonTipText);
             Assert.Equal(text.Substring(0, 63), agent.TrayIcon.Text);
         }
 
         [Fact]
+        public void AMalformedCommandIsIgnoredAndThePipeIsOpenedAgain()
+        {
+            Server.Send("nao e json");
+            // The watcher waits a minute after a failure before it listens again.
+            Thread.Sleep(61000);
+            ShowTooltip("depois");
+            AgentFixture.WaitFor(() => agent.TrayIcon.BalloonTipTitle == "depois");
+        }
+
+        [Fact]
         public void ShowErrorOpensTheErrorBox()
         {
-            AgentFixture.Send("{\"args\":[{\"action\":\"show_error\",\"_title\":\"Erro de teste\",\"_text\":\"Falhou\"}]}");
+            Server.Send("{\"args\":[{\"action\":\"show_error\",\"_title\":\"Erro de teste\",\"_text\":\"Falhou\"}]}");
             Form box = null;
             AgentFixture.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Erro de teste")) != null);
             box.Invoke(new Action(box.Close));
@@ -60,7 +71,7 @@ namespace TiAgent.Tests
         {
             FormConfirm previous = FormConfirm.formConfirm;
             agent.Server.RemoteAccess = null;
-            AgentFixture.Send("{\"action\":\"remote_access\",\"_text\":\"Permitir acesso?\",\"session\":\"s\",\"host\":\"h\"}");
+            Server.Send("{\"action\":\"remote_access\",\"_text\":\"Permitir acesso?\",\"session\":\"s\",\"host\":\"h\"}");
             AgentFixture.WaitFor(() => FormConfirm.formConfirm != previous && FormConfirm.formConfirm.Visible);
             FormConfirm form = FormConfirm.formConfirm;
             Assert.Contains(form.Controls.Cast<Control>(), c => c is Label && c.Text == "Permitir acesso?");

@@ -55,16 +55,13 @@ namespace Util.Misc
 
             try
             {
-                byte[] send = Encoding.UTF8.GetBytes(message + GetAuthString());
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(GetUrl() + "/remote_access/confirm.json");
-                req.Method = "POST";
-                req.ContentType = "application/x-www-form-urlencoded";
-                req.ContentLength = send.Length;
-                req.Proxy = new WebProxy();
-                Stream dataStream = req.GetRequestStream();
-                dataStream.Write(send, 0, send.Length);
-                dataStream.Close();
-                req.GetResponse().Close();
+                using (WebClient client = new WebClient())
+                {
+                    client.Proxy = new WebProxy();
+                    client.Encoding = Encoding.UTF8;
+                    client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+                    client.UploadString(GetUrl() + "/remote_access/confirm.json", message + GetAuthString());
+                }
             }
             catch (Exception ee)
             {

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace TiAgent.Tests
 {
+    [Collection("Agent")]
     public class IniFileTests
     {
         [Fact]

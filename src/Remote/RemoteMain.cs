@@ -34,10 +34,12 @@ namespace TiAgent.Remote
             InitializeComponent();
             AllowRemoteAccess = 0;
             lblQuestion.Text = question;
-            // Elapsed runs on a thread-pool thread every 30000 ms (30 s) until a button stops it.
-            // Any error from Close there is swallowed.
+            // After 30000 ms (30 s) Elapsed runs on the form's thread, so Close may be called there.
+            // Any error from Close is swallowed. The timer ends when the form closes.
             timer = new System.Timers.Timer(30000);
+            timer.SynchronizingObject = this;
             timer.Elapsed += new System.Timers.ElapsedEventHandler(OnTick);
+            FormClosed += (sender, e) => timer.Dispose();
             timer.Start();
 
             // Holds the most recently created form. Each new one replaces it.

@@ -36,7 +36,7 @@ namespace TiAgent.user
             String responsestr = "";
             try
             {
-                String request = "user_name=" + Environment.UserName;
+                String request = "user_name=" + Uri.EscapeDataString(Environment.UserName);
                 request += Misc.GetAuthString();
                 byte[] send = Encoding.UTF8.GetBytes(request);
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Misc.GetUrl() + "/equipment_users/get_or_create.json");
@@ -55,6 +55,7 @@ namespace TiAgent.user
                 Stream dataStreamRes = rep.GetResponseStream();
                 StreamReader readerStream = new StreamReader(dataStreamRes);
                 responsestr = readerStream.ReadToEnd();
+                readerStream.Close();
                 // Only status 200 passes. Error statuses already make GetResponse throw, so this
                 // rejects other success codes such as 201 or 204.
                 if (rep.StatusCode.ToString() != "OK")
@@ -72,6 +73,8 @@ namespace TiAgent.user
             }
             catch (Exception ee)
             {
+                // An error status comes with a response of its own, which holds the connection.
+                (ee as WebException)?.Response?.Close();
                 Log.Error("[REGISTRO] Erro ao obter informações do usuário do equipamento: " + ee.Message);
             }
         }
@@ -93,7 +96,7 @@ namespace TiAgent.user
             String responsestr = "";
             try
             {
-                String request = "user_name=" + Environment.UserName + "&user_id=" + Misc.GetUserId() + "&user_uuid=" + Misc.GetUserUuid();
+                String request = "user_name=" + Uri.EscapeDataString(Environment.UserName) + "&user_id=" + Misc.GetUserId() + "&user_uuid=" + Misc.GetUserUuid();
                 request += Misc.GetAuthString();
                 byte[] send = Encoding.UTF8.GetBytes(request);
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Misc.GetUrl() + "/equipment_users/update_info.json");
@@ -108,6 +111,7 @@ namespace TiAgent.user
                 Stream dataStreamRes = rep.GetResponseStream();
                 StreamReader readerStream = new StreamReader(dataStreamRes);
                 responsestr = readerStream.ReadToEnd();
+                readerStream.Close();
                 if (rep.StatusCode.ToString() != "OK")
                 {
                     throw new Exception(rep.StatusCode.ToString() + " " + responsestr);
@@ -121,6 +125,8 @@ namespace TiAgent.user
             }
             catch (Exception ee)
             {
+                // An error status comes with a response of its own, which holds the connection.
+                (ee as WebException)?.Response?.Close();
                 Log.Error("[REGISTRO] Erro ao obter informações do usuário do equipamento: " + ee.Message);
                 return false;
             }

@@ -48,7 +48,7 @@ namespace TiAgent.Tests
         {
             Server.Send("{\"args\":[{\"action\":\"show_error\",\"_title\":\"Erro de teste\",\"_text\":\"Falhou\"}]}");
             Form box = null;
-            AgentFixture.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Erro de teste")) != null);
+            AgentFixture.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Erro de teste")) != null && box.IsHandleCreated);
             box.Invoke(new Action(box.Close));
         }
 
@@ -72,7 +72,7 @@ namespace TiAgent.Tests
             FormConfirm previous = FormConfirm.formConfirm;
             agent.Server.RemoteAccess = null;
             Server.Send("{\"action\":\"remote_access\",\"_text\":\"Permitir acesso?\",\"session\":\"s\",\"host\":\"h\"}");
-            AgentFixture.WaitFor(() => FormConfirm.formConfirm != previous && FormConfirm.formConfirm.Visible);
+            AgentFixture.WaitFor(() => FormConfirm.formConfirm != previous && FormConfirm.formConfirm.IsHandleCreated);
             FormConfirm form = FormConfirm.formConfirm;
             Assert.Contains(form.Controls.Cast<Control>(), c => c is Label && c.Text == "Permitir acesso?");
             return form;

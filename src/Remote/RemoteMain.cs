@@ -62,7 +62,7 @@ namespace TiAgent.Remote
             Close();
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void FormConfirm_Load(object sender, EventArgs e)
         {
                     
         }
@@ -128,7 +128,7 @@ namespace TiAgent.Remote
             this.FormBorderStyle = FormBorderStyle.None;
             this.Name = "FormConfirm";
             this.TopMost = true;
-            this.Load += new EventHandler(this.Form1_Load);
+            this.Load += new EventHandler(this.FormConfirm_Load);
             this.ResumeLayout(false);
         }
     }

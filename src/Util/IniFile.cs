@@ -37,7 +37,7 @@ namespace TiAgent.Util
             // Values longer than the buffer come back truncated, since the size counts the
             // terminating null.
             StringBuilder temp = new StringBuilder(255);
-            int i = GetPrivateProfileString(Section, Key, "", temp, 255, path);
+            GetPrivateProfileString(Section, Key, "", temp, 255, path);
             return temp.ToString();
         }
     }
